@@ -1,0 +1,59 @@
+using System.Collections;
+using System.Data;
+using System.Xml;
+using tableauREST9_v1;
+using Xunit;
+
+public class SiteTests : TableauTest
+{
+    [Fact]
+    public void SignInReturnsTokenSiteAndUser()
+    {
+        ArrayList login = Admin().tsLogin();
+
+        Assert.NotEqual("", login[0]);
+        Assert.Equal(Admin().tsGetSiteIdByName("Default"), login[1]);
+        Assert.NotEqual("", login[2]);
+    }
+
+    [Fact]
+    public void SignInRefusesWrongPasswordAndUnknownSite()
+    {
+        Assert.Throws<XmlException>(() => new tableau_controller(server_url, "", "admin", "wrong").tsLogin());
+        Assert.Throws<XmlException>(() => Admin("NoSuchSite").tsLogin());
+    }
+
+    [Fact]
+    public void SitesAddListUpdateDelete()
+    {
+        tableau_controller tc = Admin();
+        string site_id = tc.tsAddSite("Sales Team");
+
+        DataRow row = Assert.Single(tc.tsGetSites().Select("id = '" + site_id + "'"));
+        Assert.Equal("Sales Team", row["name"]);
+        Assert.Equal("SalesTeam", row["contentUrl"]);
+        Assert.Equal(site_id, tc.tsGetSiteIdByName("Sales Team"));
+        Assert.Equal("Sales Team", tc.tsGetSiteNameById(site_id));
+        Assert.Equal("SalesTeam", tc.tsGetSiteContentUrlByName("Sales Team"));
+        // The admin signs in to every site added.
+        Assert.Equal(site_id, Admin("SalesTeam").tsLogin()[1]);
+
+        tc.tsUpdateSite(site_id, "Sales", "", "", "", "", "", "");
+        Assert.Equal("Sales", tc.tsGetSiteNameById(site_id));
+        Assert.Equal("SalesTeam", tc.tsGetSiteContentUrlByName("Sales"));
+
+        tc.tsDeleteSite(site_id);
+        Assert.Equal("", tc.tsGetSiteIdByName("Sales"));
+        Assert.Equal(1, tc.tsGetSites().Rows.Count);
+    }
+
+    [Fact]
+    public void AddSiteRefusesTakenName()
+    {
+        tableau_controller tc = Admin();
+        tc.tsAddSite("Sales Team");
+
+        Assert.Throws<XmlException>(() => tc.tsAddSite("Sales Team"));
+        Assert.Equal(2, tc.tsGetSites().Rows.Count);
+    }
+}
