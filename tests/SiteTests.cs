@@ -13,7 +13,7 @@ public class SiteTests : TableauTest
 
         Assert.NotEqual("", login[0]);
         Assert.Equal(Admin().tsGetSiteIdByName("Default"), login[1]);
-        Assert.NotEqual("", login[2]);
+        Assert.Equal(Admin().tsGetUserIdByName("admin"), login[2]);
     }
 
     [Fact]

@@ -531,8 +531,8 @@ namespace tableauREST9_v1
             string publisher = "";
             string user_id = "";
             string group_id = "";
-            // user_id and group_id are declared outside the loops and carry over from one grantee
-            // to the next. A row may therefore show a user id from an earlier grantee.
+            // user_id and group_id are cleared for each grantee, so a row shows only the id of its
+            // own grantee.
             foreach (XmlNode node in nodes)
             {
                 foreach (XmlNode node1 in node.ChildNodes)
@@ -550,6 +550,7 @@ namespace tableauREST9_v1
                             }
                             if (node3.Name.Equals("granteeCapabilities"))
                             {
+                                user_id = ""; group_id = "";
                                 foreach (XmlNode node4 in node3.ChildNodes)
                                 {
                                     if (node4.Name.Equals("user")) { user_id = node4.Attributes["id"].Value; }
@@ -1299,7 +1300,7 @@ namespace tableauREST9_v1
             XmlNodeList nodes = result_doc.DocumentElement.SelectNodes("/");
             string id = "";
             string publisher = "";
-            // These ids carry over between grantees, as in the workbook permission list.
+            // These ids are cleared for each grantee, as in the workbook permission list.
             string user_id = "";
             string group_id = "";
             foreach (XmlNode node in nodes)
@@ -1317,6 +1318,7 @@ namespace tableauREST9_v1
                             }
                             if (node3.Name.Equals("granteeCapabilities"))
                             {
+                                user_id = ""; group_id = "";
                                 foreach (XmlNode node4 in node3.ChildNodes)
                                 {
                                     if (node4.Name.Equals("user")) { user_id = node4.Attributes["id"].Value; }
@@ -1639,7 +1641,7 @@ namespace tableauREST9_v1
             XmlDocument result_doc = new XmlDocument();
             result_doc.LoadXml(result_xml);
             XmlNodeList nodes = result_doc.DocumentElement.SelectNodes("/");
-            // Ids carry over between grantees, as in the workbook permission list.
+            // Ids are cleared for each grantee, as in the workbook permission list.
             string id = "";
             string publisher = "";
             string user_id = "";
@@ -1659,6 +1661,7 @@ namespace tableauREST9_v1
                             }
                             if (node3.Name.Equals("granteeCapabilities"))
                             {
+                                user_id = ""; group_id = "";
                                 foreach (XmlNode node4 in node3.ChildNodes)
                                 {
                                     if (node4.Name.Equals("user")) { user_id = node4.Attributes["id"].Value; }

@@ -87,6 +87,8 @@ namespace TableauStub
             this.admin_password = admin_password;
             add_site("Default", "");
             add_site_routes();
+            add_user_routes();
+            add_project_routes();
         }
 
         public void Start()
