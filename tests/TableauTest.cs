@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
 using TableauStub;
@@ -12,6 +14,7 @@ using Xunit;
 public abstract class TableauTest : IDisposable
 {
     protected readonly string server_url;
+    protected readonly string temp_folder = Directory.CreateTempSubdirectory().FullName;
     private readonly TableauServer server;
 
     protected TableauTest()
@@ -27,6 +30,35 @@ public abstract class TableauTest : IDisposable
         return new tableau_controller(server_url, site_content_url, "admin", "secret");
     }
 
+    /* Writes text to name in the temp folder, or when zip_name is given, a zip holding it */
+    protected string WriteFile(string name, string text, string zip_name = null)
+    {
+        string path = Path.Combine(temp_folder, name);
+        File.WriteAllText(path, text);
+        if (zip_name == null)
+        {
+            return path;
+        }
+        string zip_path = Path.Combine(temp_folder, zip_name);
+        using (ZipArchive archive = ZipFile.Open(zip_path, ZipArchiveMode.Create))
+        {
+            archive.CreateEntryFromFile(path, name);
+        }
+        return zip_path;
+    }
+
+    /* Adds to the zip an entry of random bytes that makes the zip larger than 60,000,000 bytes */
+    protected static void MakeLarge(string zip_path)
+    {
+        byte[] filler = new byte[60000000];
+        new Random(1).NextBytes(filler);
+        using (ZipArchive archive = ZipFile.Open(zip_path, ZipArchiveMode.Update))
+        using (Stream entry = archive.CreateEntry("Data/extract.bin", CompressionLevel.NoCompression).Open())
+        {
+            entry.Write(filler, 0, filler.Length);
+        }
+    }
+
     public static int FreePort()
     {
         TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
@@ -39,5 +71,6 @@ public abstract class TableauTest : IDisposable
     public void Dispose()
     {
         server.Stop();
+        Directory.Delete(temp_folder, true);
     }
 }

@@ -241,7 +241,7 @@ namespace tableauREST9_v1
                 int dot = file_name.LastIndexOf(".");
                 string extension = file_name.Substring(dot + 1, file_name.Length - dot - 1);
                 string base_name = file_name.Substring(0, dot);
-                save_file = save_path + "\\" + base_name + "." + extension;
+                save_file = Path.Combine(save_path, base_name + "." + extension);
                 // The existing file is removed first because FileMode.CreateNew below throws when
                 // the file already exists.
                 if (File.Exists(save_file))
@@ -1495,7 +1495,7 @@ namespace tableauREST9_v1
                 int dot = file_name.LastIndexOf(".");
                 string extension = file_name.Substring(dot + 1, file_name.Length - dot - 1);
                 string base_name = file_name.Substring(0, dot);
-                save_file = save_path + "\\" + base_name + "." + extension;
+                save_file = Path.Combine(save_path, base_name + "." + extension);
                 // The old file is deleted so that FileMode.CreateNew does not throw on a second
                 // download.
                 if (File.Exists(save_file))

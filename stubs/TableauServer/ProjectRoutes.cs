@@ -30,7 +30,13 @@ namespace TableauStub
                 update_project(call, project, request);
             });
             add_route("POST", "sites/{site}/projects/{id}", call => update_project(call, find_project(call.site, call.args["id"]), call.request_element("project")));
-            add_route("DELETE", "sites/{site}/projects/{id}", call => call.site.projects.Remove(find_project(call.site, call.args["id"])));
+            add_route("DELETE", "sites/{site}/projects/{id}", call =>
+            {
+                ts_project project = find_project(call.site, call.args["id"]);
+                call.site.projects.Remove(project);
+                call.site.workbooks.RemoveAll(w => w.project == project);
+                call.site.datasources.RemoveAll(d => d.project == project);
+            });
             add_permission_routes("projects", "project", (site, id) => find_project(site, id));
         }
 

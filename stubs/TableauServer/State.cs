@@ -36,6 +36,35 @@ namespace TableauStub
         public string description = "";
     }
 
+    /* A published workbook or data source, with what was read from its file */
+    public class ts_content : ts_item
+    {
+        public ts_project project;
+        public string owner_id, show_tabs = "true", type = "", file_name;
+        public byte[] data;
+        public List<ts_view> views = new List<ts_view>();
+        public List<ts_connection> connections = new List<ts_connection>();
+        public List<string> tags = new List<string>();
+    }
+
+    public class ts_view
+    {
+        public string id = Guid.NewGuid().ToString();
+        public string name;
+    }
+
+    public class ts_connection
+    {
+        public string id = Guid.NewGuid().ToString();
+        public string type, server_address, server_port, user_name, password;
+    }
+
+    /* kind is "workbook" or "view" */
+    public class ts_favorite
+    {
+        public string label, kind, id;
+    }
+
     public class ts_site
     {
         // id, name, contentUrl, adminMode and every attribute an update sets, written back as they are
@@ -43,6 +72,9 @@ namespace TableauStub
         public List<ts_user> users = new List<ts_user>();
         public List<ts_group> groups = new List<ts_group>();
         public List<ts_project> projects = new List<ts_project>();
+        public List<ts_content> workbooks = new List<ts_content>();
+        public List<ts_content> datasources = new List<ts_content>();
+        public Dictionary<string, List<ts_favorite>> favorites = new Dictionary<string, List<ts_favorite>>();
 
         public string id { get { return attributes["id"]; } }
         public string name { get { return attributes["name"]; } }

@@ -89,6 +89,8 @@ namespace TableauStub
             add_site_routes();
             add_user_routes();
             add_project_routes();
+            add_upload_routes();
+            add_workbook_routes();
         }
 
         public void Start()
