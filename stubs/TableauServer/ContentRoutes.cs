@@ -111,6 +111,15 @@ namespace TableauStub
                 connection.user_name = source.GetAttribute("username");
                 content.connections.Add(connection);
             }
+            // A data source's commit of an upload session carries the connection's credentials.
+            foreach (XmlElement credentials in request.GetElementsByTagName("connectionCredentials"))
+            {
+                foreach (ts_connection connection in content.connections)
+                {
+                    connection.user_name = credentials.GetAttribute("name");
+                    connection.password = credentials.GetAttribute("password");
+                }
+            }
             XmlElement first_connection = (XmlElement)document.SelectSingleNode("//connection");
             content.type = first_connection == null ? "" : first_connection.GetAttribute("class");
             return content;

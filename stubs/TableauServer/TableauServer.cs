@@ -91,6 +91,7 @@ namespace TableauStub
             add_project_routes();
             add_upload_routes();
             add_workbook_routes();
+            add_datasource_routes();
         }
 
         public void Start()
