@@ -68,7 +68,7 @@ public abstract class TableauTest : IDisposable
         return port;
     }
 
-    public void Dispose()
+    public virtual void Dispose()
     {
         server.Stop();
         Directory.Delete(temp_folder, true);
