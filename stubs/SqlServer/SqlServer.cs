@@ -91,8 +91,9 @@ namespace SqlStub
                     }
                 }
             }
-            catch (IOException)
+            catch (Exception)
             {
+                // A client that goes away or sends what is not TDS ends its connection only.
             }
             finally
             {
@@ -197,10 +198,19 @@ namespace SqlStub
             }
             SqliteConnection database = new SqliteConnection("Data Source=:memory:");
             database.Open();
-            using (SqliteCommand command = database.CreateCommand())
+            try
             {
-                command.CommandText = File.ReadAllText(script);
-                command.ExecuteNonQuery();
+                using (SqliteCommand command = database.CreateCommand())
+                {
+                    command.CommandText = File.ReadAllText(script);
+                    command.ExecuteNonQuery();
+                }
+            }
+            catch (SqliteException ex)
+            {
+                database.Dispose();
+                write_error(answer, 4060, "Cannot open database \"" + database_name + "\" requested by the login. " + ex.Message);
+                return null;
             }
             MemoryStream token = new MemoryStream();
             token.WriteByte(0x01);
