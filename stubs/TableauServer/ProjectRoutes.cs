@@ -76,7 +76,7 @@ namespace TableauStub
                 {
                     find(call.site.groups, g => g.id == grantee_id, "group " + grantee_id);
                 }
-                foreach (XmlElement capability in call.request_element("capabilities").GetElementsByTagName("capability"))
+                foreach (XmlElement capability in ((XmlElement)grantee.ParentNode).GetElementsByTagName("capability"))
                 {
                     item.grants.RemoveAll(g => g.grantee_kind == grantee.Name && g.grantee_id == grantee_id && g.name == capability.GetAttribute("name"));
                     ts_grant grant = new ts_grant();
