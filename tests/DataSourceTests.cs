@@ -1,3 +1,4 @@
+using System.Collections;
 using System.Data;
 using System.IO;
 using System.Linq;
@@ -19,7 +20,7 @@ public class DataSourceTests : TableauTest
 
     private string PublishOrders()
     {
-        return tc.tsPublishDataSource(WriteFile("Orders.tds", datasource_text), "Orders", "Finance", "reader", "pw", "true");
+        return tc.tsPublishDataSource(WriteFile("Orders.tds", datasource_text), "Orders", "Finance", "loader", "pw", "true");
     }
 
     [Fact]
@@ -31,6 +32,10 @@ public class DataSourceTests : TableauTest
         DataRow row = Assert.Single(tc.tsGetDataSources().Rows.Cast<DataRow>());
         Assert.Equal("Orders", row["name"]);
         Assert.Equal("postgres", row["type"]);
+        // The connection credentials given go with the data source.
+        ArrayList login = tc.tsLogin();
+        string connections = tableau_controller.tsWebRequest(server_url + "/api/2.0/sites/" + login[1] + "/datasources/" + row["id"] + "/connections", "GET", "", (string)login[0]);
+        Assert.Contains("userName=\"loader\"", connections);
     }
 
     [Fact]

@@ -1,5 +1,6 @@
 using System.Data;
 using System.Linq;
+using System.Net;
 using tableauREST9_v1;
 using Xunit;
 
@@ -21,6 +22,8 @@ public class ProjectTests : TableauTest
 
         tc.tsDeleteProject(project_id);
         Assert.Empty(tc.tsGetProjects().Rows);
+        // A delete that the server refuses is not taken as done.
+        Assert.Throws<WebException>(() => tc.tsDeleteProject(project_id));
     }
 
     [Fact]

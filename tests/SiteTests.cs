@@ -1,6 +1,6 @@
 using System.Collections;
 using System.Data;
-using System.Xml;
+using System.Net;
 using tableauREST9_v1;
 using Xunit;
 
@@ -19,8 +19,10 @@ public class SiteTests : TableauTest
     [Fact]
     public void SignInRefusesWrongPasswordAndUnknownSite()
     {
-        Assert.Throws<XmlException>(() => new tableau_controller(server_url, "", "admin", "wrong").tsLogin());
-        Assert.Throws<XmlException>(() => Admin("NoSuchSite").tsLogin());
+        Assert.Throws<WebException>(() => new tableau_controller(server_url, "", "admin", "wrong").tsLogin());
+        Assert.Throws<WebException>(() => Admin("NoSuchSite").tsLogin());
+        // No server listening: the failed connection comes out as a WebException too.
+        Assert.Throws<WebException>(() => new tableau_controller("http://127.0.0.1:" + FreePort(), "", "admin", "secret").tsLogin());
     }
 
     [Fact]
@@ -38,8 +40,9 @@ public class SiteTests : TableauTest
         // The admin signs in to every site added.
         Assert.Equal(site_id, Admin("SalesTeam").tsLogin()[1]);
 
-        tc.tsUpdateSite(site_id, "Sales", "", "", "", "", "", "");
+        tc.tsUpdateSite(site_id, "Sales", "", "", "", "", "100", "");
         Assert.Equal("Sales", tc.tsGetSiteNameById(site_id));
+        Assert.Contains("storageQuota=\"100\"", tableau_controller.tsWebRequest(server_url + "/api/2.0/sites/", "GET", "", (string)tc.tsLogin()[0]));
         Assert.Equal("SalesTeam", tc.tsGetSiteContentUrlByName("Sales"));
 
         tc.tsDeleteSite(site_id);
@@ -53,7 +56,7 @@ public class SiteTests : TableauTest
         tableau_controller tc = Admin();
         tc.tsAddSite("Sales Team");
 
-        Assert.Throws<XmlException>(() => tc.tsAddSite("Sales Team"));
+        Assert.Throws<WebException>(() => tc.tsAddSite("Sales Team"));
         Assert.Equal(2, tc.tsGetSites().Rows.Count);
     }
 }

@@ -226,7 +226,7 @@ namespace tableauREST9_v1
             request.ContentType = "text/xml";
             try
             {
-                HttpWebResponse response = request.GetResponse() as HttpWebResponse;
+                using HttpWebResponse response = request.GetResponse() as HttpWebResponse;
                 // The filename value starts 10 characters after the index of "filename=": 9 for
                 // the keyword plus the opening quote. Any remaining quotes are removed. For
                 // example, attachment; name="x"; filename="Sales.twbx" becomes Sales.twbx.
@@ -234,7 +234,7 @@ namespace tableauREST9_v1
                 // Path.GetFileName drops any directory part the server name might carry, so the
                 // file always lands directly in save_path.
                 file_name = Path.GetFileName(file_name);
-                Stream response_stream = response.GetResponseStream();
+                using Stream response_stream = response.GetResponseStream();
                 // The name is split at its last dot, so "a.b.twbx" gives the base "a.b" and the
                 // extension "twbx". A name without a dot makes dot -1 and extension the whole
                 // name.
@@ -260,7 +260,7 @@ namespace tableauREST9_v1
                 }
                 else
                 {
-                    FileStream file_stream = new FileStream(save_file, FileMode.CreateNew);
+                    using FileStream file_stream = new FileStream(save_file, FileMode.CreateNew);
                     byte[] buffer = new byte[1024];
                     int read;
                     // Read returns 0 only at the end of the stream. Each pass writes only the
@@ -279,7 +279,7 @@ namespace tableauREST9_v1
             {
                 // A download error is swallowed. save_file may then still be empty, or may name a
                 // file that was not written.
-                string status = ((HttpWebResponse)ex.Response).StatusCode.ToString();
+                string status = ((HttpWebResponse)ex.Response)?.StatusCode.ToString();
             }
             return save_file;
         }
@@ -1486,12 +1486,12 @@ namespace tableauREST9_v1
             request.ContentType = "text/xml";
             try
             {
-                HttpWebResponse response = request.GetResponse() as HttpWebResponse;
+                using HttpWebResponse response = request.GetResponse() as HttpWebResponse;
                 // Same filename parsing as the workbook download: skip "filename=" and the quote,
                 // then strip quotes.
                 string file_name = response.Headers["Content-Disposition"].Substring(response.Headers["Content-Disposition"].IndexOf("filename=") + 10).Replace("\"", "");
                 file_name = Path.GetFileName(file_name);
-                Stream response_stream = response.GetResponseStream();
+                using Stream response_stream = response.GetResponseStream();
                 int dot = file_name.LastIndexOf(".");
                 string extension = file_name.Substring(dot + 1, file_name.Length - dot - 1);
                 string base_name = file_name.Substring(0, dot);
@@ -1514,7 +1514,7 @@ namespace tableauREST9_v1
                 }
                 else
                 {
-                    FileStream file_stream = new FileStream(save_file, FileMode.CreateNew);
+                    using FileStream file_stream = new FileStream(save_file, FileMode.CreateNew);
                     byte[] buffer = new byte[1024];
                     int read;
                     while ((read = response_stream.Read(buffer, 0, buffer.Length)) != 0)
@@ -1529,7 +1529,7 @@ namespace tableauREST9_v1
             }
             catch (WebException ex)
             {
-                string status = ((HttpWebResponse)ex.Response).StatusCode.ToString();
+                string status = ((HttpWebResponse)ex.Response)?.StatusCode.ToString();
             }
             return save_file;
         }
@@ -1725,7 +1725,7 @@ namespace tableauREST9_v1
                 writer.WriteAttributeString("adminMode", adminMode);
                 writer.WriteAttributeString("userQuota", userQuota);
                 writer.WriteAttributeString("state", state);
-                writer.WriteAttributeString("storageQuote", storageQuote);
+                writer.WriteAttributeString("storageQuota", storageQuote);
                 writer.WriteAttributeString("disableSubscriptions", disableSubscriptions);
                 writer.WriteEndElement();
                 writer.WriteEndElement();
@@ -1735,7 +1735,7 @@ namespace tableauREST9_v1
             XElement xelement = XElement.Load(("temp.xml"));
             System.IO.File.Delete(("temp.xml"));
             tsInitXML = xelement.ToString();
-            return tsWebRequest(_tsServer + "/api/2.0/sites/" + ts_site_id + "/sites/" + site_id, "POST", tsInitXML, ts_token);
+            return tsWebRequest(_tsServer + "/api/2.0/sites/" + site_id, "POST", tsInitXML, ts_token);
         }
 
         /*
@@ -1795,7 +1795,7 @@ namespace tableauREST9_v1
         }
         /// <summary>
         /// Reads the credentials element of the sign-in reply. Any value not found stays an empty
-        /// string, so a failed sign-in gives empty entries rather than an exception.
+        /// string; a failed sign-in has already thrown in tsWebRequest.
         /// </summary>
         private static ArrayList getTsToken(string init_xml)
         {
@@ -2027,7 +2027,7 @@ namespace tableauREST9_v1
             XElement xelement = XElement.Load(("temp.xml"));
             System.IO.File.Delete(("temp.xml"));
             tsInitXML = xelement.ToString();
-            string tsResult = tsWebRequest(_tsServer + "/api/2.0/sites/" + ts_site_id + "/sites/", "POST", tsInitXML, ts_token);
+            string tsResult = tsWebRequest(_tsServer + "/api/2.0/sites/", "POST", tsInitXML, ts_token);
             string site_id = "";
             XmlDocument xmlDoc = new XmlDocument();
             xmlDoc.LoadXml(tsResult);
@@ -2142,9 +2142,9 @@ namespace tableauREST9_v1
             string ts_token = tsRequest[0].ToString();
             string ts_site_id = tsRequest[1].ToString();
             string tsResult = "";
-            string extension = Path.GetExtension(file_path);
-            // Path.GetExtension keeps the leading dot, so for "Sales.twbx" the query carries
-            // workbookType=.twbx.
+            string extension = Path.GetExtension(file_path).TrimStart('.');
+            // Path.GetExtension keeps the leading dot, which is trimmed, so for "Sales.twbx" the
+            // query carries workbookType=twbx.
             HttpWebRequest request = WebRequest.Create(_tsServer + "/api/2.0/sites/" + ts_site_id + "/workbooks?uploadSessionId=" + upload_session_id + "&workbookType=" + extension) as HttpWebRequest;
             request.Method = "POST";
             request.Headers.Add("X-Tableau-Auth", ts_token);
@@ -2184,6 +2184,7 @@ namespace tableauREST9_v1
             catch (WebException ex)
             {
                 tsResult = "ERROR: " + ((HttpWebResponse)ex.Response).StatusDescription.ToString();
+                return tsResult;
             }
             // Position [0] of getUploadResponse is the status, "success" or "error", not the new
             // workbook id.
@@ -2302,7 +2303,7 @@ namespace tableauREST9_v1
             byte[] boundary_bytes = Encoding.ASCII.GetBytes("\r\n--" + boundary + "\r\n");
             string payload = "--" + boundary + "\r\nContent-Disposition: name=\"request_payload\"\nContent-Type: text/xml\r\n\r\n";
             string project_id = tsGetProjectIdByName(twb_project);
-            payload = payload + "<tsRequest><datasource name = \"" + SecurityElement.Escape(twb_name) + "\" ><project id = \"" + project_id + "\" /></datasource></tsRequest>";
+            payload = payload + "<tsRequest><datasource name = \"" + SecurityElement.Escape(twb_name) + "\" ><connectionCredentials  name = \"" + SecurityElement.Escape(con_user) + "\" password = \"" + SecurityElement.Escape(con_pass) + "\" embed = \"" + SecurityElement.Escape(con_emb) + "\" /><project id = \"" + project_id + "\" /></datasource></tsRequest>";
             byte[] payload_bytes = Encoding.UTF8.GetBytes(payload);
             body.Write(payload_bytes, 0, payload_bytes.Length);
             body.Write(boundary_bytes, 0, boundary_bytes.Length);
@@ -2354,8 +2355,8 @@ namespace tableauREST9_v1
             string ts_token = tsRequest[0].ToString();
             string ts_site_id = tsRequest[1].ToString();
             string tsResult = "";
-            string extension = Path.GetExtension(file_path);
-            // datasourceType takes Path.GetExtension, so it includes the dot, as in ".tdsx".
+            string extension = Path.GetExtension(file_path).TrimStart('.');
+            // datasourceType takes Path.GetExtension without its dot, as in "tdsx".
             HttpWebRequest request = WebRequest.Create(_tsServer + "/api/2.0/sites/" + ts_site_id + "/datasources?uploadSessionId=" + upload_session_id + "&datasourceType=" + extension) as HttpWebRequest;
             request.Method = "POST";
             request.Headers.Add("X-Tableau-Auth", ts_token);
@@ -2391,6 +2392,7 @@ namespace tableauREST9_v1
             catch (WebException ex)
             {
                 tsResult = "ERROR: " + ((HttpWebResponse)ex.Response).StatusDescription.ToString();
+                return tsResult;
             }
             return getUploadResponse(tsResult)[0].ToString();
         }
@@ -2528,8 +2530,8 @@ namespace tableauREST9_v1
         }
 
         /// <summary>
-        /// Shared request helper. It returns the response body, or on a WebException the status
-        /// code name such as "NotFound". That name is not XML.
+        /// Shared request helper. It returns the response body, and throws the WebException of a
+        /// request that failed.
         /// </summary>
         public static string tsWebRequest(string Url, string Method, string payload, string ts_token)
         {
@@ -2564,11 +2566,11 @@ namespace tableauREST9_v1
                 reader.Dispose();
                 response_stream.Dispose();
             }
-            catch (WebException ex)
+            catch (WebException)
             {
-                // An error reply is reduced to its status code name. Callers that pass this to
-                // LoadXml get a parse exception instead of a result.
-                result = ((HttpWebResponse)ex.Response).StatusCode.ToString();
+                // An error reply or a failed connection goes to the caller as the WebException,
+                // whose Response (when there is one) holds the server's error.
+                throw;
             }
             return result;
         }

@@ -69,6 +69,12 @@ namespace TableauStub
             if (upload_id != null)
             {
                 ts_upload upload = find_upload(upload_id);
+                // workbookType or datasourceType names the uploaded file's type, without a dot.
+                string type = call.context.Request.QueryString[kind + "Type"];
+                if ("." + type != Path.GetExtension(upload.file_name))
+                {
+                    throw new ts_fault(400, "400000", "Bad Request: " + kind + "Type " + type + " is not the type of " + upload.file_name);
+                }
                 uploads.Remove(upload_id);
                 file.file_name = upload.file_name;
                 file.data = upload.data.ToArray();

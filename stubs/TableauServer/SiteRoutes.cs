@@ -17,7 +17,7 @@ namespace TableauStub
                     write_site(list, site);
                 }
             });
-            add_route("POST", "sites/{site}/sites", call =>
+            add_route("POST", "sites", call =>
             {
                 XmlElement request = call.request_element("site");
                 string site_name = request.GetAttribute("name");
@@ -28,9 +28,9 @@ namespace TableauStub
                 }
                 write_site(call.response, add_site(site_name, content_url));
             });
-            add_route("POST", "sites/{site}/sites/{id}", call =>
+            add_route("POST", "sites/{site}", call =>
             {
-                ts_site site = find(sites, s => s.id == call.args["id"], "site");
+                ts_site site = call.site;
                 foreach (XmlAttribute attribute in call.request_element("site").Attributes)
                 {
                     if (attribute.Value.Length > 0)
