@@ -1,6 +1,7 @@
 using System.Data;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using SQL_Sync_Core;
 using SqlStub;
 using tableauREST9_v1;
@@ -89,7 +90,8 @@ public class SyncTests : TableauTest
     {
         string log = Sync("0", "sync", "wrong");
 
-        Assert.Equal(4, log.Split("--ERROR--\r\n").Length - 1);
-        Assert.Equal(expected_log, log.Replace("--ERROR--\r\n", ""));
+        Assert.Equal(4, Regex.Matches(log, "--ERROR-- ").Count);
+        Assert.Contains("--ERROR-- carol: The remote server returned an error: (401) Unauthorized.\r\n", log);
+        Assert.Equal(expected_log, Regex.Replace(log, "--ERROR-- .*\r\n", ""));
     }
 }

@@ -108,7 +108,7 @@ namespace SQL_Sync_Core
                                         }
                                         catch (Exception ex)
                                         {
-                                            log += "--ERROR--\r\n";
+                                            log += "--ERROR-- " + this_user + ": " + ex.Message + "\r\n";
                                         }
                                     }
                                     cur_user_list += this_user + ",";
@@ -132,7 +132,7 @@ namespace SQL_Sync_Core
                                         }
                                         catch (Exception ex)
                                         {
-                                            log += "--ERROR--\r\n";
+                                            log += "--ERROR-- " + this_user + ": " + ex.Message + "\r\n";
                                         }
                                     }
                                     cur_user_list += this_user + ",";
