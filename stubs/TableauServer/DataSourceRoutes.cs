@@ -16,14 +16,7 @@ namespace TableauStub
                 }
             });
             add_route("POST", "sites/{site}/datasources", call => write_datasource(call.response, publish(call, "datasource", call.site.datasources)));
-            add_route("GET", "sites/{site}/datasources/{id}/connections", call =>
-            {
-                XmlElement list = add(call.response, "connections");
-                foreach (ts_connection connection in find_datasource(call.site, call.args["id"]).connections)
-                {
-                    write_connection(list, connection);
-                }
-            });
+            add_route("GET", "sites/{site}/datasources/{id}/connections", call => write_connections(call.response, find_datasource(call.site, call.args["id"])));
             add_route("GET", "sites/{site}/datasources/{id}/content", call => send_file(call, find_datasource(call.site, call.args["id"])));
             // Values left empty keep what the data source had.
             add_route("POST", "sites/{site}/datasources/{id}", call =>

@@ -33,14 +33,7 @@ namespace TableauStub
             });
             add_route("DELETE", "sites/{site}/workbooks/{id}", call => call.site.workbooks.Remove(find_workbook(call.site, call.args["id"])));
             add_route("GET", "sites/{site}/workbooks/{id}/content", call => send_file(call, find_workbook(call.site, call.args["id"])));
-            add_route("GET", "sites/{site}/workbooks/{id}/connections", call =>
-            {
-                XmlElement list = add(call.response, "connections");
-                foreach (ts_connection connection in find_workbook(call.site, call.args["id"]).connections)
-                {
-                    write_connection(list, connection);
-                }
-            });
+            add_route("GET", "sites/{site}/workbooks/{id}/connections", call => write_connections(call.response, find_workbook(call.site, call.args["id"])));
             add_route("POST", "sites/{site}/workbooks/{id}/connections/{connection}", call =>
             {
                 ts_content workbook = find_workbook(call.site, call.args["id"]);
@@ -174,6 +167,15 @@ namespace TableauStub
         }
 
         /* Attributes without a value are left out */
+        private static void write_connections(XmlNode parent, ts_content content)
+        {
+            XmlElement list = add(parent, "connections");
+            foreach (ts_connection connection in content.connections)
+            {
+                write_connection(list, connection);
+            }
+        }
+
         private static void write_connection(XmlNode parent, ts_connection connection)
         {
             add(parent, "connection", "id", connection.id, "type", connection.type, "serverAddress", empty_as_null(connection.server_address), "serverPort", empty_as_null(connection.server_port), "userName", empty_as_null(connection.user_name));
